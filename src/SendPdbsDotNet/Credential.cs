@@ -38,6 +38,40 @@ namespace SendPdbsDotNet
         }
     }
 
+    static class Advapi32
+    {
+        [DllImport("Advapi32.dll", EntryPoint = "CredReadW", CharSet = CharSet.Unicode, SetLastError = true)]
+        public static extern bool CredRead(string target, CredentialType type, int reservedFlag, out CredentialSafeHandle credential);
+
+        [DllImport("Advapi32.dll", SetLastError = true)]
+        public static extern bool CredFree(IntPtr buffer);
+    }
+
+    /// <summary>
+    /// Windows' CREDENTIALW, with its strings left as pointers into the block CredRead returns.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+    public struct CREDENTIAL
+    {
+        public UInt32 Flags;
+        public CredentialType Type;
+        public IntPtr TargetName;
+        public IntPtr Comment;
+        public System.Runtime.InteropServices.ComTypes.FILETIME LastWritten;
+        public UInt32 CredentialBlobSize;
+        public IntPtr CredentialBlob;
+        public UInt32 Persist;
+        public UInt32 AttributeCount;
+        public IntPtr Attributes;
+        public IntPtr TargetAlias;
+        public IntPtr UserName;
+    }
+
+    public enum CredentialType
+    {
+        Generic = 1,
+    }
+
     public sealed class Credential
     {
         public CredentialType CredentialType { get; }

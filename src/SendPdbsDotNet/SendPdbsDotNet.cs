@@ -987,4 +987,94 @@ namespace PdbLibrary
         }
 
     }
+
+    /// <summary>
+    /// The id a symbol store keys a PDB by: its GUID and age.
+    /// </summary>
+    public class PdbGuid
+    {
+        Guid signature;
+        UInt32 age;
+
+        public PdbGuid(Guid signature, UInt32 age)
+        {
+            this.signature = signature;
+            this.age = age;
+        }
+
+        /// <summary>
+        /// The GUID's 32 hex digits followed by the age in hex, upper case.
+        /// </summary>
+        public string Value()
+        {
+            return signature.ToString("N").ToUpperInvariant() + age.ToString("X");
+        }
+    }
+
+    /// <summary>
+    /// Reads the debug id of an MSF 7.00 (PDB) file from its PDB info stream (stream 1).
+    /// </summary>
+    public class PDBFile
+    {
+        public PdbGuid guid;
+
+        public PDBFile(string path)
+        {
+            using (FileStream fp = new FileStream(path, FileMode.Open, FileAccess.Read))
+            {
+                byte[] header = new byte[PdbSignature.signature.Length];
+                if (fp.Read(header, 0, header.Length) != header.Length || !header.SequenceEqual(PdbSignature.signature))
+                    throw new InvalidDataException(path + " is not an MSF 7.00 PDB file");
+
+                UInt32 blockSize = ReadHelper.ReadUInt32(fp, 32);
+                UInt32 numDirectoryBytes = ReadHelper.ReadUInt32(fp, 44);
+                UInt32 blockMapAddr = ReadHelper.ReadUInt32(fp, 52);
+                UInt32[] directoryBlocks = ReadHelper.ReadUInt32Array(fp, blockMapAddr * blockSize, (numDirectoryBytes + blockSize - 1) / blockSize);
+
+                // The stream directory is spread over its blocks; this reads one of its uint32s.
+                Func<UInt32, UInt32> directory = offset => ReadHelper.ReadUInt32(fp, directoryBlocks[offset / blockSize] * blockSize + offset % blockSize);
+
+                UInt32 numStreams = directory(0);
+                // Stream 1's block list follows the sizes and stream 0's block list.
+                UInt32 stream0Blocks = (directory(4) + blockSize - 1) / blockSize;
+                UInt32 infoStream = directory(4 + 4 * numStreams + 4 * stream0Blocks) * blockSize;
+
+                UInt32 age = ReadHelper.ReadUInt32(fp, infoStream + 8);
+                byte[] signature = new byte[16];
+                fp.Seek(infoStream + 12, SeekOrigin.Begin);
+                if (fp.Read(signature, 0, signature.Length) != signature.Length)
+                    throw new InvalidDataException(path + " has no PDB info stream");
+                guid = new PdbGuid(new Guid(signature), age);
+            }
+        }
+    }
+
+    /// <summary>
+    /// Reads the symbol-store id of a PE (EXE/DLL) file: its time stamp and image size.
+    /// </summary>
+    public class PEFile
+    {
+        UInt32 timeDateStamp;
+        UInt32 sizeOfImage;
+
+        public PEFile(string path)
+        {
+            using (FileStream fp = new FileStream(path, FileMode.Open, FileAccess.Read))
+            {
+                UInt32 peHeader = (UInt32)ReadHelper.ReadInt32(fp, 0x3C);
+                if (ReadHelper.ReadUInt32(fp, peHeader) != 0x00004550) // "PE\0\0"
+                    throw new InvalidDataException(path + " is not a PE file");
+                timeDateStamp = ReadHelper.ReadUInt32(fp, peHeader + 8);
+                sizeOfImage = ReadHelper.ReadUInt32(fp, peHeader + 24 + 56);
+            }
+        }
+
+        /// <summary>
+        /// The time stamp as 8 hex digits followed by the image size in hex, upper case.
+        /// </summary>
+        public string guid()
+        {
+            return timeDateStamp.ToString("X8") + sizeOfImage.ToString("X");
+        }
+    }
 }
