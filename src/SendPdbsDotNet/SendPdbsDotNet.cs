@@ -352,7 +352,7 @@ namespace SendPdbsDotNet
 
         public static class Http
         {
-            static string uriBase = "app.dortero.com";
+            static string uriBase = Environment.GetEnvironmentVariable("DorteRoServer") ?? "app.dortero.com";
             static string SymbolUriSpec = uriBase + "/api/symbols.php";
             static string AuthenticateUriSpec = uriBase + "/api/authenticate.php";
             static string AuthorizeUriSpec = uriBase + "/oauth2/authorize.php";
@@ -611,9 +611,7 @@ namespace SendPdbsDotNet
                 double kbPerSec = (bytesWritten) / (duration * 1024);
 
                 Log.Verbose($"{tid}  {bytesWritten} bytes uploaded at {kbPerSec} kb/sec");
-                // Updated from several threads without Interlocked, so concurrent updates can be
-                // lost.
-                Program.totalBytesUploaded += bytesWritten;
+                Interlocked.Add(ref Program.totalBytesUploaded, bytesWritten);
 
                 return successStatus;
             }

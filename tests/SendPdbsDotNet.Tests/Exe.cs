@@ -11,6 +11,9 @@ namespace SendPdbsDotNet.Tests
         public static string Bin = System.AppDomain.CurrentDomain.BaseDirectory;
         public static string Path = System.IO.Path.Combine(Bin, "SendPdbsDotNet.exe");
 
+        public static string Repo = Enumerable.Repeat(0, 6).Aggregate(Bin,
+            (dir, _) => Directory.Exists(System.IO.Path.Combine(dir, "stubs")) ? dir : System.IO.Path.GetDirectoryName(dir));
+
         public static (int code, string output) Run(string workDir, Dictionary<string, string> env, params string[] args)
         {
             var start = new ProcessStartInfo("mono", "\"" + Path + "\" " + string.Join(" ", args.Select(a => "\"" + a + "\"")))

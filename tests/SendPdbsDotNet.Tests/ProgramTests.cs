@@ -1,3 +1,4 @@
+using System.Linq;
 using Xunit;
 
 namespace SendPdbsDotNet.Tests
@@ -13,12 +14,16 @@ namespace SendPdbsDotNet.Tests
             Assert.Matches(@"SendPdbs version \d+\.\d+\.\d+\.\d+\s*$", output);
         }
 
-        [Fact]
-        public void MissingDatabaseIsRefused()
+        [Theory]
+        [InlineData("The /b (database) argument must be specified", "/a", "App", "/v", "1.0")]
+        [InlineData("are mutually exclusive", "/b", "db", "/a", "App", "/v", "1.0", "/l", "App.exe")]
+        [InlineData("Error parsing RETRIES (x)", "/c", "x")]
+        [InlineData("unable to obtain version info for LIBRARY", "/b", "db", "/a", "App", "/l", "missing.dll")]
+        public void BadArgumentsAreRefused(string message, params string[] args)
         {
-            var (code, output) = Exe.Run(null, null, "/u", "me@example.com", "/p", "secret", "/a", "App", "/v", "1.0");
+            var (code, output) = Exe.Run(null, null, new[] { "/u", "me@example.com", "/p", "secret" }.Concat(args).ToArray());
             Assert.Equal(255, code);
-            Assert.Contains("The /b (database) argument must be specified", output);
+            Assert.Contains(message, output);
         }
     }
 }
