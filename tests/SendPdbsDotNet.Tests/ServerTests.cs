@@ -1,4 +1,6 @@
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using PdbLibrary;
 using Xunit;
 
@@ -55,6 +57,35 @@ namespace SendPdbsDotNet.Tests
             Assert.Equal(0, code);
             Assert.Contains("Symbols removed", output);
             Assert.Empty(server.Uploads("db", "Gone", "3.0"));
+        }
+
+        [Fact]
+        public void StoredCredentialsLogIn()
+        {
+            var (code, output) = RunWithCredentials("dortero", "/b", "db", "/a", "Stored", "/v", "1.0", "/d", "build");
+            Assert.True(code == 0, output);
+            Assert.True(server.Uploads("db", "Stored", "1.0").ContainsKey("app.pdb"));
+        }
+
+        [Fact]
+        public void UnknownCredentialTargetIsRefused()
+        {
+            var (code, output) = RunWithCredentials("unknown", "/b", "db", "/a", "App", "/v", "1.0", "/d", "build");
+            Assert.Equal(255, code);
+            Assert.Contains("Unable to retrieve Windows Generic credentials for 'unknown'", output);
+        }
+
+        /// <summary>Runs /credentials TARGET with stubs/libAdvapi32.so and a store holding "dortero".</summary>
+        (int code, string output) RunWithCredentials(string target, params string[] args)
+        {
+            string store = Path.Combine(work, "credentials.txt");
+            File.WriteAllText(store, "other\tx@example.com\tx\ndortero\tme@example.com\ts3cr+t\n");
+            var env = new Dictionary<string, string>(server.Env)
+            {
+                { "LD_LIBRARY_PATH", Path.Combine(Exe.Repo, "stubs") },
+                { "ADVAPI32_CREDENTIALS", store },
+            };
+            return Exe.Run(work, env, new[] { "/credentials", target }.Concat(args).ToArray());
         }
 
         [Theory]
