@@ -4,8 +4,6 @@ using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Text.RegularExpressions;
 using Xunit;
 
@@ -20,10 +18,7 @@ namespace SendPdbsDotNet.Tests
 
         public DorteRoServer()
         {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
+            int port = Exe.FreePort();
             string script = Path.Combine(Exe.Repo, "stubs", "dortero_server.py");
             process = Process.Start(new ProcessStartInfo("python3",
                 $"\"{script}\" --port {port} --folder \"{Folder}\" --user me@example.com:s3cr+t --client client-id:client-secret")

@@ -2,6 +2,8 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 
 namespace SendPdbsDotNet.Tests
 {
@@ -34,6 +36,15 @@ namespace SendPdbsDotNet.Tests
                 process.WaitForExit();
                 return (process.ExitCode, output);
             }
+        }
+
+        public static int FreePort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
         }
 
         public static string TempDir()
