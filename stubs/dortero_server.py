@@ -5,8 +5,8 @@ It serves, over HTTPS on localhost, what SendPdbsDotNet's Http class calls: emai
 (authenticate.php, session cookie), OAuth client login (authorize.php, bearer token), the upload
 handshake and DELETE of symbols.php, and the one-time upload address the handshake hands out.
 Uploads are kept as <folder>/<dbName>/<appName>-<appVersion>/<symFileName> beside a .json file of
-the fields sent for them. The certificate is self-signed for localhost, made with openssl (stubs/localhost.pem)
-and added to Mono's trust store with `cert-sync --user`.
+the fields sent for them. The certificate is self-signed for localhost, made with openssl
+(stubs/localhost.pem) and added to Mono's trust store with `cert-sync --user`.
 
     python3 stubs/dortero_server.py --port 8443 --folder /tmp/uploads \
         --user me@example.com:secret --client myclient:mysecret
@@ -24,6 +24,10 @@ import urllib.parse
 sessions = set()
 tokens = set()
 uploads = {}
+
+
+def form(text):
+    return {k: v[0] for k, v in urllib.parse.parse_qs(text).items()}
 
 
 class Handler(http.server.BaseHTTPRequestHandler):
@@ -44,7 +48,7 @@ class Handler(http.server.BaseHTTPRequestHandler):
         return self.rfile.read(int(self.headers.get("Content-Length", 0)))
 
     def fields(self):
-        return {k: v[0] for k, v in urllib.parse.parse_qs(self.body().decode()).items()}
+        return form(self.body().decode())
 
     def logged_in(self):
         cookie = self.headers.get("Cookie", "")
@@ -101,7 +105,7 @@ class Handler(http.server.BaseHTTPRequestHandler):
         url = urllib.parse.urlparse(self.path)
         if url.path != "/api/symbols.php" or not self.logged_in():
             return self.reply(200, json.dumps({"Error": "Not logged in"}))
-        f = {k: v[0] for k, v in urllib.parse.parse_qs(url.query).items()}
+        f = form(url.query)
         shutil.rmtree(self.version_folder(f), ignore_errors=True)
         self.reply(200, json.dumps({"Status": "Success"}))
 
@@ -113,10 +117,12 @@ def certificate():
     cert, key = os.path.join(folder, "localhost.pem"), os.path.join(folder, "localhost.key")
     if not os.path.exists(cert):
         subprocess.run(["openssl", "req", "-x509", "-newkey", "rsa:2048", "-nodes", "-days", "3650",
-                        "-subj", "/CN=localhost/O=DorteRo stand-in " + secrets.token_hex(4), "-addext", "subjectAltName=DNS:localhost",
+                        "-subj", "/CN=localhost/O=DorteRo stand-in " + secrets.token_hex(4),
+                        "-addext", "subjectAltName=DNS:localhost",
                         "-keyout", key, "-out", cert], check=True, capture_output=True)
     subprocess.run(["cert-sync", "--quiet", "--user", cert], check=True, capture_output=True)
     return cert, key
+
 
 if __name__ == "__main__":
     parser = argparse.ArgumentParser(description="DorteRo server stand-in")

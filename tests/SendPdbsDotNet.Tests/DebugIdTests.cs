@@ -15,7 +15,7 @@ namespace SendPdbsDotNet.Tests
         [Fact]
         public void PdbIdIsGuidAndAge()
         {
-            Assert.Equal("123456789ABCDEF0112233445566778" + "87", new PDBFile(Pdb).guid.Value());
+            Assert.Equal("123456789ABCDEF011223344556677887", new PDBFile(Pdb).guid.Value());
         }
 
         [Fact]

@@ -13,8 +13,8 @@ namespace SendPdbsDotNet.Tests
         public static string Bin = System.AppDomain.CurrentDomain.BaseDirectory;
         public static string Path = System.IO.Path.Combine(Bin, "SendPdbsDotNet.exe");
 
-        public static string Repo = Enumerable.Repeat(0, 6).Aggregate(Bin,
-            (dir, _) => Directory.Exists(System.IO.Path.Combine(dir, "stubs")) ? dir : System.IO.Path.GetDirectoryName(dir));
+        /// <summary>The checkout: Bin is tests/SendPdbsDotNet.Tests/bin/Debug/net48/.</summary>
+        public static string Repo = System.IO.Path.GetFullPath(System.IO.Path.Combine(Bin, "../../../../.."));
 
         public static (int code, string output) Run(string workDir, Dictionary<string, string> env, params string[] args)
         {

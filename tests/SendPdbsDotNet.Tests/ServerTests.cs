@@ -34,7 +34,7 @@ namespace SendPdbsDotNet.Tests
             Assert.True(code == 0, output);
             var uploads = server.Uploads("db", "Tree", "1.0");
             Assert.Equal(2, uploads.Count);
-            Assert.Equal("123456789ABCDEF0112233445566778" + "87", uploads["app.pdb"].dbgId);
+            Assert.Equal("123456789ABCDEF011223344556677887", uploads["app.pdb"].dbgId);
             Assert.Equal(File.ReadAllBytes(pdb), uploads["app.pdb"].bytes);
             Assert.Equal(new PEFile(dll).guid(), uploads["lib.dll"].dbgId);
             Assert.Equal(File.ReadAllBytes(dll), uploads["lib.dll"].bytes);
