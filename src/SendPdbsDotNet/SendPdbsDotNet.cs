@@ -60,7 +60,10 @@ namespace SendPdbsDotNet
             // On failure CredRead returns false and the method returns null, which Main reports as
             // an error.
             var result = Advapi32.CredRead(application, CredentialType.Generic, 0, out credentialHandle);
-            return result ? ReadCreds(credentialHandle.GetCredential()) : null;
+            using (credentialHandle)
+            {
+                return result ? ReadCreds(credentialHandle.GetCredential()) : null;
+            }
         }
 
         private static Credential ReadCreds(CREDENTIAL credential)
@@ -423,9 +426,7 @@ namespace SendPdbsDotNet
             /// <returns> returns true if symbols removed.  Should be idempotent, will not fail if versions symbols were never uploaded. </returns>
             public static bool RemoveSymbols(string database, string appName, string appVersion)
             {
-                // The values are placed in the query without escaping, so names holding '&' or '='
-                // change the query.
-                var response = Http.DeleteRequest(SymbolUriSpec + $"?dbName={database}" + $"&appName={appName}" + $"&appVersion={appVersion}");
+                var response = Http.DeleteRequest(SymbolUriSpec + $"?dbName={Uri.EscapeDataString(database)}" + $"&appName={Uri.EscapeDataString(appName)}" + $"&appVersion={Uri.EscapeDataString(appVersion)}");
                 var ser = new JavaScriptSerializer();
                 var dict = ser.Deserialize<Dictionary<string, string>>(response);
                 string status = "Failed";
@@ -632,8 +633,8 @@ namespace SendPdbsDotNet
 
             public static String EscapeUriStringAndPlusCharacters(string uri)
             {
-                // Uri.EscapeUriString() does not encode '+' ('%2B') characters, and the client must do this explicitly.
-                return Uri.EscapeUriString(uri).Replace("+", "%2B");
+                // Uri.EscapeDataString() encodes '&', '=' and '+' as well, so a value stays one form field.
+                return Uri.EscapeDataString(uri);
             }
 
             public static String Request(String server, String method, Dictionary<String, String> postParameters = null)

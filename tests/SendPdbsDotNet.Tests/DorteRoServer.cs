@@ -21,7 +21,7 @@ namespace SendPdbsDotNet.Tests
             int port = Exe.FreePort();
             string script = Path.Combine(Exe.Repo, "stubs", "dortero_server.py");
             process = Process.Start(new ProcessStartInfo("python3",
-                $"\"{script}\" --port {port} --folder \"{Folder}\" --user me@example.com:s3cr+t --client client-id:client-secret")
+                $"\"{script}\" --port {port} --folder \"{Folder}\" --user me@example.com:s3cr+t --client client-id:client-secret --client \"other-id:a&b=c\"")
             {
                 UseShellExecute = false,
                 RedirectStandardOutput = true,

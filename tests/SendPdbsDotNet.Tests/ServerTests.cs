@@ -40,12 +40,14 @@ namespace SendPdbsDotNet.Tests
             Assert.Equal(File.ReadAllBytes(dll), uploads["lib.dll"].bytes);
         }
 
-        [Fact]
-        public void ClientLoginTakesVersionFromLibrary()
+        [Theory]
+        [InlineData("client-id", "client-secret", "Lib")]
+        [InlineData("other-id", "a&b=c", "L&b=c")]
+        public void ClientLoginTakesVersionFromLibrary(string client, string secret, string app)
         {
-            var (code, output) = Run("/u", "client-id", "/p", "client-secret", "/b", "db", "/a", "Lib", "/l", "sub/lib.dll", "/d", "build", "/f", "*.dll", "/s");
+            var (code, output) = Run("/u", client, "/p", secret, "/b", "db", "/a", app, "/l", "sub/lib.dll", "/d", "build", "/f", "*.dll", "/s");
             Assert.True(code == 0, output);
-            Assert.True(server.Uploads("db", "Lib", "2.3.4.5").ContainsKey("lib.dll"));
+            Assert.True(server.Uploads("db", app, "2.3.4.5").ContainsKey("lib.dll"));
         }
 
         [Fact]
