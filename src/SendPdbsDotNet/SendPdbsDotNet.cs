@@ -579,15 +579,15 @@ namespace SendPdbsDotNet
                 long bytesWritten = 0;
                 // Ticks count 100 ns units, so 10,000,000 ticks make one second below.
                 double began = DateTime.Now.Ticks;
-                System.Net.HttpWebRequest requestw = System.Net.WebRequest.Create(keyUrl) as System.Net.HttpWebRequest;
-                requestw.Method = "PUT";
-                requestw.ContentType = "application/zip, application/octet-stream";
+                System.Net.HttpWebRequest putRequest = System.Net.WebRequest.Create(keyUrl) as System.Net.HttpWebRequest;
+                putRequest.Method = "PUT";
+                putRequest.ContentType = "application/zip, application/octet-stream";
                 // Check for cookies and pass the cookie container if authenticated
-                requestw.CookieContainer = Http.cookieContainer;
+                putRequest.CookieContainer = Http.cookieContainer;
                 // Uploading symbol information is a long running operation, set timeout to 1 hour
-                requestw.Timeout = 3600000;
+                putRequest.Timeout = 3600000;
 
-                using (Stream requestStream = requestw.GetRequestStream())
+                using (Stream requestStream = putRequest.GetRequestStream())
                 {
                     // Stream to read file
                     byte[] buffer = new byte[8000];
@@ -603,7 +603,7 @@ namespace SendPdbsDotNet
                     }
                     requestStream.Close();
                 }
-                System.Net.HttpWebResponse resp = requestw.GetResponse() as System.Net.HttpWebResponse;
+                System.Net.HttpWebResponse resp = putRequest.GetResponse() as System.Net.HttpWebResponse;
                 bool successStatus = resp.StatusCode == System.Net.HttpStatusCode.OK;
                 resp.Close();
 
@@ -631,10 +631,10 @@ namespace SendPdbsDotNet
                 return Http.Request(server, "DELETE");
             }
 
-            public static String EscapeUriStringAndPlusCharacters(string uri)
+            public static String EscapeFormField(string value)
             {
                 // Uri.EscapeDataString() encodes '&', '=' and '+' as well, so a value stays one form field.
-                return Uri.EscapeDataString(uri);
+                return Uri.EscapeDataString(value);
             }
 
             public static String Request(String server, String method, Dictionary<String, String> postParameters = null)
@@ -669,7 +669,7 @@ namespace SendPdbsDotNet
                             {
                                 postData += "&";
                             }
-                            postData += EscapeUriStringAndPlusCharacters(key) + "=" + EscapeUriStringAndPlusCharacters(postParameters[key]);
+                            postData += EscapeFormField(key) + "=" + EscapeFormField(postParameters[key]);
                         }
 
                         if (postData.Length > 0)
