@@ -25,8 +25,7 @@ namespace SendPdbsDotNet
                 throw new InvalidOperationException("Invalid CriticalHandle!");
             }
 
-            var credential = (CREDENTIAL)Marshal.PtrToStructure(handle, typeof(CREDENTIAL));
-            return credential;
+            return (CREDENTIAL)Marshal.PtrToStructure(handle, typeof(CREDENTIAL));
         }
 
         /// <summary>

@@ -577,7 +577,6 @@ namespace SendPdbsDotNet
                 System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls12;
                 System.Net.ServicePointManager.DefaultConnectionLimit = 50;
                 long bytesWritten = 0;
-                // Ticks count 100 ns units, so 10,000,000 ticks make one second below.
                 double began = DateTime.Now.Ticks;
                 System.Net.HttpWebRequest putRequest = System.Net.WebRequest.Create(keyUrl) as System.Net.HttpWebRequest;
                 putRequest.Method = "PUT";
@@ -607,7 +606,7 @@ namespace SendPdbsDotNet
                 bool successStatus = resp.StatusCode == System.Net.HttpStatusCode.OK;
                 resp.Close();
 
-                double duration = (DateTime.Now.Ticks - began) / 10000000.0;
+                double duration = (DateTime.Now.Ticks - began) / TimeSpan.TicksPerSecond;
                 // For example, 2,048,000 bytes in 2 s gives 1000 kb/sec.
                 double kbPerSec = (bytesWritten) / (duration * 1024);
 
@@ -952,7 +951,7 @@ namespace PdbLibrary
         public static Int32[] ReadInt32Array(FileStream fp, UInt32 fileReadOffset, UInt32 numIntsToRead)
         {
             byte[] bytes = new byte[4 * numIntsToRead];
-            fp.Seek((long)fileReadOffset, SeekOrigin.Begin);
+            fp.Seek(fileReadOffset, SeekOrigin.Begin);
             // A single Read may return fewer bytes than asked for even before end of file; any
             // short read yields null.
             if (fp.Read(bytes, 0, (int)numIntsToRead * 4) != numIntsToRead * 4)
@@ -973,7 +972,7 @@ namespace PdbLibrary
         public static UInt32[] ReadUInt32Array(FileStream fp, UInt32 fileReadOffset, UInt32 numIntsToRead)
         {
             byte[] bytes = new byte[4 * numIntsToRead];
-            fp.Seek((long)fileReadOffset, SeekOrigin.Begin);
+            fp.Seek(fileReadOffset, SeekOrigin.Begin);
             if (fp.Read(bytes, 0, (int)numIntsToRead * 4) != numIntsToRead * 4)
                 return null;
 
