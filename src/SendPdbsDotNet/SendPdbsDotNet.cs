@@ -426,7 +426,7 @@ namespace SendPdbsDotNet
             /// <returns> returns true if symbols removed.  Should be idempotent, will not fail if versions symbols were never uploaded. </returns>
             public static bool RemoveSymbols(string database, string appName, string appVersion)
             {
-                var response = Http.DeleteRequest(SymbolUriSpec + $"?dbName={Uri.EscapeDataString(database)}" + $"&appName={Uri.EscapeDataString(appName)}" + $"&appVersion={Uri.EscapeDataString(appVersion)}");
+                var response = Http.DeleteRequest(SymbolUriSpec + $"?dbName={EscapeFormField(database)}" + $"&appName={EscapeFormField(appName)}" + $"&appVersion={EscapeFormField(appVersion)}");
                 var ser = new JavaScriptSerializer();
                 var dict = ser.Deserialize<Dictionary<string, string>>(response);
                 string status = "Failed";
