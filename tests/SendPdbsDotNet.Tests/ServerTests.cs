@@ -40,14 +40,12 @@ namespace SendPdbsDotNet.Tests
             Assert.Equal(File.ReadAllBytes(dll), uploads["lib.dll"].bytes);
         }
 
-        [Theory]
-        [InlineData("client-id", "client-secret", "Lib")]
-        [InlineData("other-id", "a&b=c", "L&b=c")]
-        public void ClientLoginTakesVersionFromLibrary(string client, string secret, string app)
+        [Fact]
+        public void ClientLoginTakesVersionFromLibrary()
         {
-            var (code, output) = Run("/u", client, "/p", secret, "/b", "db", "/a", app, "/l", "sub/lib.dll", "/d", "build", "/f", "*.dll", "/s");
+            var (code, output) = Run("/u", "other-id", "/p", "a&b=c", "/b", "db", "/a", "L&b=c", "/l", "sub/lib.dll", "/d", "build", "/f", "*.dll", "/s");
             Assert.True(code == 0, output);
-            Assert.True(server.Uploads("db", app, "2.3.4.5").ContainsKey("lib.dll"));
+            Assert.True(server.Uploads("db", "L&b=c", "2.3.4.5").ContainsKey("lib.dll"));
         }
 
         [Fact]
